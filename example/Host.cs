@@ -43,11 +43,11 @@ namespace FemLemurianCommando.Example
             Bone(Bone(Bone(pelvis, "thigh.r"), "calf.r"), "foot.r");
 
             // Renderers 0 and 3 are the guns, 6 the body, the only one directly under the model.
-            foreach (Transform hand in new[] { handL, handR })
+            foreach ((Transform hand, string name) in new[] { (handL, "GunL"), (handR, "GunR") })
             {
-                Transform gun = Part(hand, "Gun" + hand.name.Substring(5).ToUpper()).transform;
-                Part(gun, gun.name + ".Slide");
-                Part(gun, gun.name + ".Magazine");
+                Transform gun = Part(hand, name).transform;
+                Part(gun, name + ".Slide");
+                Part(gun, name + ".Magazine");
             }
             bodyRenderer = Part(Model.transform, "CommandoMesh");
             bodyRenderer.bones = bones.ToArray();
