@@ -64,7 +64,8 @@ namespace FemLemurianCommando
 
         /// <summary>
         /// One accessory to attach under a named bone of the model. It pairs the bundle prefab with
-        /// its swing settings, and it records what was created so clearModification can undo it.
+        /// its swing settings. Each model gets its own copy, which records what was created there so
+        /// clearModification can undo it.
         /// </summary>
         private class Modification
         {
@@ -108,6 +109,8 @@ namespace FemLemurianCommando
                     Debug.Log("Asset at " + PrefabPath + " was not loaded");
                 }
             }
+
+            public Modification Copy() => (Modification)MemberwiseClone();
         }
 
         /// <summary>
@@ -1262,7 +1265,7 @@ namespace FemLemurianCommando
                 if (self != SkinDef_normal && self != SkinDef_elder && self != SkinDef_laura) // Only apply stuff to character specific skins
                 {
                     if (modifications != null)
-                        ClearSkinModifications(LastModelObject, modifications);
+                        ClearSkinModifications(modelObject, modifications);
                     return;
                 }
 
@@ -1323,7 +1326,7 @@ namespace FemLemurianCommando
             LastModelObject = modelObject;
             foreach (Modification modification in ModificationList)
             {
-                ApplyModification(modelObject, characterModel, modification, modifications);
+                ApplyModification(modelObject, characterModel, modification.Copy(), modifications);
             }
         }
         /// <summary>
@@ -1348,9 +1351,9 @@ namespace FemLemurianCommando
                 SkinnedMeshRenderer[] baseMeshRenderers = GetBaseSkinRenderers(modelObject);
                 List<Transform> bonelist = baseMeshRenderers[0].bones.ToList<Transform>();
                 // The new bones are inserted just after the parent bone's subtree in the list, at
-                // the first later bone outside that subtree. The exact slot does not change
-                // skinning, since renderers look bones up by index. It only has to be recorded so
-                // the same range can be removed.
+                // the first later bone outside that subtree, which is where the armature's
+                // depth-first order puts the instance as the parent's last child. The slot is
+                // recorded so the same range can be removed.
                 int index = FindBoneIndex2(ParentBone, bonelist);
                 Transform[] boneArray = BoneArrayBuilder(modification.instance.transform);
                 // Example: with 40 bones, index 12 and a 5-bone tail, the list becomes 45 long
@@ -1359,8 +1362,8 @@ namespace FemLemurianCommando
                 modification.boneIndex = index;
                 modification.boneCount = boneArray.Length;
                 // All main body renderers receive the same array. This assumes they share one bone
-                // order with the first renderer, and any index already in a renderer's mesh past
-                // the insertion point now points 5 slots early in the example above.
+                // order with the first renderer, and that the skin's body mesh was built with the
+                // new bones at these indices, as in the armature's depth-first order.
                 foreach (SkinnedMeshRenderer skinnedMeshRenderer in baseMeshRenderers)
                 {
                     skinnedMeshRenderer.bones = bonelist.ToArray();
@@ -1523,8 +1526,8 @@ namespace FemLemurianCommando
         /// Scans the bone list once, marking each bone as inside the target's subtree or outside
         /// it. The result is the first index after the target whose bone's parent is known and
         /// outside the subtree. Bones named "ROOT" are marked as outside. A bone whose parent has
-        /// not been seen yet gets no mark, and scanning continues. If nothing qualifies, Count - 1
-        /// is returned.
+        /// not been seen yet gets no mark, and scanning continues. If nothing qualifies, the subtree
+        /// ends the list and Count is returned.
         /// </summary>
         private static int FindBoneIndex2(Transform targetBone, List<Transform> BoneList)
         {
@@ -1570,7 +1573,7 @@ namespace FemLemurianCommando
                 }
                 
             }
-            int last_result = BoneList.Count - 1;
+            int last_result = BoneList.Count;
             return last_result;
         }
 

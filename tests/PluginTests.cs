@@ -86,7 +86,7 @@ namespace FemLemurianCommando.Tests
             {
                 "ROOT", "base", "stomach", "chest", "neck", "head", "upper_arm.l", "lower_arm.l", "hand.l", "upper_arm.r", "lower_arm.r", "hand.r",
                 "BreastRoot", "Breast.L", "Breast.R", "pelvis", "thigh.l", "calf.l", "foot.l", "thigh.r", "calf.r",
-                "TailRoot", "Tail1", "Tail2", "Tail3", "Tail4", "foot.r"
+                "foot.r", "TailRoot", "Tail1", "Tail2", "Tail3", "Tail4"
             }, body.bones.Select(b => b.name));
             Assert.Equal(new[] { breasts.gameObject, tail.gameObject }, fixture.Host.Model.GetComponentsInChildren<DynamicBone>(true).Select(d => d.gameObject));
 
@@ -105,6 +105,39 @@ namespace FemLemurianCommando.Tests
             Assert.Null(Find("TailRoot"));
             Assert.Null(Find("BreastRoot"));
             Assert.Empty(fixture.Host.Model.GetComponentsInChildren<DynamicBoneCollider>(true));
+        }
+
+        [Fact]
+        public void EachModelWearsAndLosesItsOwnAccessories()
+        {
+            fixture.Run("skin 0");
+            GameObject other = UnityEngine.Object.Instantiate(fixture.Host.Model, null, false);
+            SkinnedMeshRenderer otherBody = other.GetComponentsInChildren<SkinnedMeshRenderer>(true)[6];
+            otherBody.bones = otherBody.bones.Select(b => Utils.FindChildInTree(other.transform, b.name)).ToArray();
+            Transform[] bones = otherBody.bones;
+            SkinDef[] skins = fixture.Host.Skins;
+            try
+            {
+                // The other model is decorated last, then the host's model takes the default skin.
+                fixture.Run("skin 1");
+                skins[1].Apply(other);
+                fixture.Run("skin 0");
+                Assert.Null(Find("TailRoot"));
+                Assert.Equal(27, otherBody.bones.Length);
+                Assert.Same(Utils.FindChildInTree(other.transform, "pelvis"), Utils.FindChildInTree(other.transform, "TailRoot").parent);
+                Assert.Same(Utils.FindChildInTree(other.transform, "chest"), Utils.FindChildInTree(other.transform, "BreastRoot").parent);
+
+                skins[0].Apply(other);
+                Assert.Equal(bones, otherBody.bones);
+                Assert.Null(Utils.FindChildInTree(other.transform, "TailRoot"));
+                fixture.Run("skin 1");
+                Assert.NotNull(Find("TailRoot"));
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(other);
+                fixture.Run("skin 0");
+            }
         }
         #endregion Accessories
 
