@@ -499,26 +499,26 @@ namespace FemLemurianCommando
         /// </summary>
         private static void AddCommandoBodyLemGFNoLeotardSkin()
         {
-            string text = "CommandoBody";
-            string text2 = "Lem GF (No Leotard)";
+            string bodyName = "CommandoBody";
+            string skinName = "Lem GF (No Leotard)";
             try
             {
-                GameObject gameObject = BodyCatalog.FindBodyPrefab(text);
-                ModelLocator component = gameObject.GetComponent<ModelLocator>();
-                GameObject gameObject2 = component.modelTransform.gameObject;
-                ModelSkinController component2 = gameObject2.GetComponent<ModelSkinController>();
+                GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
+                ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
+                GameObject modelObject = modelLocator.modelTransform.gameObject;
+                ModelSkinController skinController = modelObject.GetComponent<ModelSkinController>();
                 // The renderer indices 6, 0 and 3 below depend on the order of this list, inactive
                 // renderers included. A change in the body's hierarchy moves them or makes them
                 // throw.
-                Renderer[] renderers = gameObject2.GetComponentsInChildren<Renderer>(true);
+                Renderer[] renderers = modelObject.GetComponentsInChildren<Renderer>(true);
                 SkinDef skin = ScriptableObject.CreateInstance<SkinDef>(); // Main stuff for the new skin
                 TryCatchThrow("Icon", () =>
                 {
                     skin.icon = assetBundle.LoadAsset<Sprite>("Assets\\SkinMods\\FemLemurianCommando\\Icons\\Lem GF (No Leotard)Icon.png");
                 });
-                skin.name = text2;
+                skin.name = skinName;
                 skin.nameToken = "CYLALIN_SKIN_LEM_GF_(NO_LEOTARD)_NAME";
-                skin.rootObject = gameObject2;
+                skin.rootObject = modelObject;
                 TryCatchThrow("Base Skins", () =>
                 {
                     skin.baseSkins = Array.Empty<SkinDef>();
@@ -589,17 +589,17 @@ namespace FemLemurianCommando
                 });
                 // The new skin goes at the end. Existing skin indices keep their positions, and
                 // the catalog entry for the body is pointed at the grown array.
-                Array.Resize<SkinDef>(ref component2.skins, component2.skins.Length + 1);
-                component2.skins[component2.skins.Length - 1] = skin;
-                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(gameObject)] = component2.skins;
+                Array.Resize(ref skinController.skins, skinController.skins.Length + 1);
+                skinController.skins[skinController.skins.Length - 1] = skin;
+                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = skinController.skins;
 
                 // Records the skin only after it was fully registered, so a failed skin never
                 // becomes the one SkinDefApply reacts to.
-                CommandoBodyLemGFNoLeotardSkinAdded(skin, gameObject);
+                CommandoBodyLemGFNoLeotardSkinAdded(skin, bodyPrefab);
             }
             catch (Exception ex)
             {
-                InstanceLogger.LogWarning("Failed to add \"" + text2 + "\" skin to \"" + text + "\"");
+                InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + bodyName + "\"");
                 // ex.Message is the field label passed to TryCatchThrow. The real cause is the
                 // inner exception logged next. If an exception came from outside a TryCatchThrow
                 // call, the message is the error itself and no inner exception is logged.
@@ -614,23 +614,23 @@ namespace FemLemurianCommando
         }
         private static void AddCommandoBodyLemGFShortLeotardSkin()
         {
-            string text = "CommandoBody";
-            string text2 = "Lem GF (Short Leotard)";
+            string bodyName = "CommandoBody";
+            string skinName = "Lem GF (Short Leotard)";
             try
             {
-                GameObject gameObject = BodyCatalog.FindBodyPrefab(text);
-                ModelLocator component = gameObject.GetComponent<ModelLocator>();
-                GameObject gameObject2 = component.modelTransform.gameObject;
-                ModelSkinController component2 = gameObject2.GetComponent<ModelSkinController>();
-                Renderer[] renderers = gameObject2.GetComponentsInChildren<Renderer>(true);
+                GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
+                ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
+                GameObject modelObject = modelLocator.modelTransform.gameObject;
+                ModelSkinController skinController = modelObject.GetComponent<ModelSkinController>();
+                Renderer[] renderers = modelObject.GetComponentsInChildren<Renderer>(true);
                 SkinDef skin = ScriptableObject.CreateInstance<SkinDef>(); // Main stuff for the new skin
                 TryCatchThrow("Icon", () =>
                 {
                     skin.icon = assetBundle.LoadAsset<Sprite>("Assets\\SkinMods\\FemLemurianCommando\\Icons\\Lem GF (Short Leotard)Icon.png");
                 });
-                skin.name = text2;
+                skin.name = skinName;
                 skin.nameToken = "CYLALIN_SKIN_LEM_GF_(SHORT_LEOTARD)_NAME";
-                skin.rootObject = gameObject2;
+                skin.rootObject = modelObject;
                 TryCatchThrow("Base Skins", () =>
                 {
                     skin.baseSkins = Array.Empty<SkinDef>();
@@ -699,15 +699,15 @@ namespace FemLemurianCommando
                 {
                     skin.projectileGhostReplacements = Array.Empty<SkinDef.ProjectileGhostReplacement>();
                 });
-                Array.Resize<SkinDef>(ref component2.skins, component2.skins.Length + 1);
-                component2.skins[component2.skins.Length - 1] = skin;
-                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(gameObject)] = component2.skins;
+                Array.Resize(ref skinController.skins, skinController.skins.Length + 1);
+                skinController.skins[skinController.skins.Length - 1] = skin;
+                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = skinController.skins;
 
-                CommandoBodyLemGFShortLeotardSkinAdded(skin, gameObject);
+                CommandoBodyLemGFShortLeotardSkinAdded(skin, bodyPrefab);
             }
             catch (Exception ex)
             {
-                InstanceLogger.LogWarning("Failed to add \"" + text2 + "\" skin to \"" + text + "\"");
+                InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + bodyName + "\"");
                 InstanceLogger.LogWarning("Field causing issue: " + ex.Message);
                 InstanceLogger.LogError(ex.InnerException);
             }
@@ -719,23 +719,23 @@ namespace FemLemurianCommando
         }
         private static void AddCommandoBodyLemGFLongLeotardSkin()
         {
-            string text = "CommandoBody";
-            string text2 = "Lem GF (Long Leotard)";
+            string bodyName = "CommandoBody";
+            string skinName = "Lem GF (Long Leotard)";
             try
             {
-                GameObject gameObject = BodyCatalog.FindBodyPrefab(text);
-                ModelLocator component = gameObject.GetComponent<ModelLocator>();
-                GameObject gameObject2 = component.modelTransform.gameObject;
-                ModelSkinController component2 = gameObject2.GetComponent<ModelSkinController>();
-                Renderer[] renderers = gameObject2.GetComponentsInChildren<Renderer>(true);
+                GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
+                ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
+                GameObject modelObject = modelLocator.modelTransform.gameObject;
+                ModelSkinController skinController = modelObject.GetComponent<ModelSkinController>();
+                Renderer[] renderers = modelObject.GetComponentsInChildren<Renderer>(true);
                 SkinDef skin = ScriptableObject.CreateInstance<SkinDef>(); // Main stuff for the new skin
                 TryCatchThrow("Icon", () =>
                 {
                     skin.icon = assetBundle.LoadAsset<Sprite>("Assets\\SkinMods\\FemLemurianCommando\\Icons\\Lem GF (Long Leotard)Icon.png");
                 });
-                skin.name = text2;
+                skin.name = skinName;
                 skin.nameToken = "CYLALIN_SKIN_LEM_GF_(LONG_LEOTARD)_NAME";
-                skin.rootObject = gameObject2;
+                skin.rootObject = modelObject;
                 TryCatchThrow("Base Skins", () =>
                 {
                     skin.baseSkins = Array.Empty<SkinDef>();
@@ -804,15 +804,15 @@ namespace FemLemurianCommando
                 {
                     skin.projectileGhostReplacements = Array.Empty<SkinDef.ProjectileGhostReplacement>();
                 });
-                Array.Resize<SkinDef>(ref component2.skins, component2.skins.Length + 1);
-                component2.skins[component2.skins.Length - 1] = skin;
-                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(gameObject)] = component2.skins;
+                Array.Resize(ref skinController.skins, skinController.skins.Length + 1);
+                skinController.skins[skinController.skins.Length - 1] = skin;
+                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = skinController.skins;
 
-                CommandoBodyLemGFLongLeotardSkinAdded(skin, gameObject);
+                CommandoBodyLemGFLongLeotardSkinAdded(skin, bodyPrefab);
             }
             catch (Exception ex)
             {
-                InstanceLogger.LogWarning("Failed to add \"" + text2 + "\" skin to \"" + text + "\"");
+                InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + bodyName + "\"");
                 InstanceLogger.LogWarning("Field causing issue: " + ex.Message);
                 InstanceLogger.LogError(ex.InnerException);
             }
@@ -825,23 +825,23 @@ namespace FemLemurianCommando
         }
         private static void AddCommandoBodyElderLemGFNoLeotardSkin()
         {
-            string text = "CommandoBody";
-            string text2 = "Elder Lem GF (No Leotard)";
+            string bodyName = "CommandoBody";
+            string skinName = "Elder Lem GF (No Leotard)";
             try
             {
-                GameObject gameObject = BodyCatalog.FindBodyPrefab(text);
-                ModelLocator component = gameObject.GetComponent<ModelLocator>();
-                GameObject gameObject2 = component.modelTransform.gameObject;
-                ModelSkinController component2 = gameObject2.GetComponent<ModelSkinController>();
-                Renderer[] renderers = gameObject2.GetComponentsInChildren<Renderer>(true);
+                GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
+                ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
+                GameObject modelObject = modelLocator.modelTransform.gameObject;
+                ModelSkinController skinController = modelObject.GetComponent<ModelSkinController>();
+                Renderer[] renderers = modelObject.GetComponentsInChildren<Renderer>(true);
                 SkinDef skin = ScriptableObject.CreateInstance<SkinDef>(); // Main stuff for the new skin
                 TryCatchThrow("Icon", () =>
                 {
                     skin.icon = assetBundle.LoadAsset<Sprite>("Assets\\SkinMods\\FemLemurianCommando\\Icons\\Elder Lem GF (No Leotard)Icon.png");
                 });
-                skin.name = text2;
+                skin.name = skinName;
                 skin.nameToken = "CYLALIN_SKIN_ELDER_LEM_GF_(NO_LEOTARD)_NAME";
-                skin.rootObject = gameObject2;
+                skin.rootObject = modelObject;
                 TryCatchThrow("Base Skins", () =>
                 {
                     skin.baseSkins = Array.Empty<SkinDef>();
@@ -910,15 +910,15 @@ namespace FemLemurianCommando
                 {
                     skin.projectileGhostReplacements = Array.Empty<SkinDef.ProjectileGhostReplacement>();
                 });
-                Array.Resize<SkinDef>(ref component2.skins, component2.skins.Length + 1);
-                component2.skins[component2.skins.Length - 1] = skin;
-                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(gameObject)] = component2.skins;
+                Array.Resize(ref skinController.skins, skinController.skins.Length + 1);
+                skinController.skins[skinController.skins.Length - 1] = skin;
+                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = skinController.skins;
 
-                CommandoBodyElderLemGFNoLeotardSkinAdded(skin, gameObject);
+                CommandoBodyElderLemGFNoLeotardSkinAdded(skin, bodyPrefab);
             }
             catch (Exception ex)
             {
-                InstanceLogger.LogWarning("Failed to add \"" + text2 + "\" skin to \"" + text + "\"");
+                InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + bodyName + "\"");
                 InstanceLogger.LogWarning("Field causing issue: " + ex.Message);
                 InstanceLogger.LogError(ex.InnerException);
             }
@@ -930,23 +930,23 @@ namespace FemLemurianCommando
         }
         private static void AddCommandoBodyElderLemGFShortLeotardSkin()
         {
-            string text = "CommandoBody";
-            string text2 = "Elder Lem GF (Short Leotard)";
+            string bodyName = "CommandoBody";
+            string skinName = "Elder Lem GF (Short Leotard)";
             try
             {
-                GameObject gameObject = BodyCatalog.FindBodyPrefab(text);
-                ModelLocator component = gameObject.GetComponent<ModelLocator>();
-                GameObject gameObject2 = component.modelTransform.gameObject;
-                ModelSkinController component2 = gameObject2.GetComponent<ModelSkinController>();
-                Renderer[] renderers = gameObject2.GetComponentsInChildren<Renderer>(true);
+                GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
+                ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
+                GameObject modelObject = modelLocator.modelTransform.gameObject;
+                ModelSkinController skinController = modelObject.GetComponent<ModelSkinController>();
+                Renderer[] renderers = modelObject.GetComponentsInChildren<Renderer>(true);
                 SkinDef skin = ScriptableObject.CreateInstance<SkinDef>(); // Main stuff for the new skin
                 TryCatchThrow("Icon", () =>
                 {
                     skin.icon = assetBundle.LoadAsset<Sprite>("Assets\\SkinMods\\FemLemurianCommando\\Icons\\Elder Lem GF (Short Leotard)Icon.png");
                 });
-                skin.name = text2;
+                skin.name = skinName;
                 skin.nameToken = "CYLALIN_SKIN_ELDER_LEM_GF_(SHORT_LEOTARD)_NAME";
-                skin.rootObject = gameObject2;
+                skin.rootObject = modelObject;
                 TryCatchThrow("Base Skins", () =>
                 {
                     skin.baseSkins = Array.Empty<SkinDef>();
@@ -1015,15 +1015,15 @@ namespace FemLemurianCommando
                 {
                     skin.projectileGhostReplacements = Array.Empty<SkinDef.ProjectileGhostReplacement>();
                 });
-                Array.Resize<SkinDef>(ref component2.skins, component2.skins.Length + 1);
-                component2.skins[component2.skins.Length - 1] = skin;
-                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(gameObject)] = component2.skins;
+                Array.Resize(ref skinController.skins, skinController.skins.Length + 1);
+                skinController.skins[skinController.skins.Length - 1] = skin;
+                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = skinController.skins;
 
-                CommandoBodyElderLemGFShortLeotardSkinAdded(skin, gameObject);
+                CommandoBodyElderLemGFShortLeotardSkinAdded(skin, bodyPrefab);
             }
             catch (Exception ex)
             {
-                InstanceLogger.LogWarning("Failed to add \"" + text2 + "\" skin to \"" + text + "\"");
+                InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + bodyName + "\"");
                 InstanceLogger.LogWarning("Field causing issue: " + ex.Message);
                 InstanceLogger.LogError(ex.InnerException);
             }
@@ -1035,23 +1035,23 @@ namespace FemLemurianCommando
         }
         private static void AddCommandoBodyElderLemGFLongLeotardSkin()
         {
-            string text = "CommandoBody";
-            string text2 = "Elder Lem GF (Long Leotard)";
+            string bodyName = "CommandoBody";
+            string skinName = "Elder Lem GF (Long Leotard)";
             try
             {
-                GameObject gameObject = BodyCatalog.FindBodyPrefab(text);
-                ModelLocator component = gameObject.GetComponent<ModelLocator>();
-                GameObject gameObject2 = component.modelTransform.gameObject;
-                ModelSkinController component2 = gameObject2.GetComponent<ModelSkinController>();
-                Renderer[] renderers = gameObject2.GetComponentsInChildren<Renderer>(true);
+                GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
+                ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
+                GameObject modelObject = modelLocator.modelTransform.gameObject;
+                ModelSkinController skinController = modelObject.GetComponent<ModelSkinController>();
+                Renderer[] renderers = modelObject.GetComponentsInChildren<Renderer>(true);
                 SkinDef skin = ScriptableObject.CreateInstance<SkinDef>(); // Main stuff for the new skin
                 TryCatchThrow("Icon", () =>
                 {
                     skin.icon = assetBundle.LoadAsset<Sprite>("Assets\\SkinMods\\FemLemurianCommando\\Icons\\Elder Lem GF (Long Leotard)Icon.png");
                 });
-                skin.name = text2;
+                skin.name = skinName;
                 skin.nameToken = "CYLALIN_SKIN_ELDER_LEM_GF_(LONG_LEOTARD)_NAME";
-                skin.rootObject = gameObject2;
+                skin.rootObject = modelObject;
                 TryCatchThrow("Base Skins", () =>
                 {
                     skin.baseSkins = Array.Empty<SkinDef>();
@@ -1120,15 +1120,15 @@ namespace FemLemurianCommando
                 {
                     skin.projectileGhostReplacements = Array.Empty<SkinDef.ProjectileGhostReplacement>();
                 });
-                Array.Resize<SkinDef>(ref component2.skins, component2.skins.Length + 1);
-                component2.skins[component2.skins.Length - 1] = skin;
-                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(gameObject)] = component2.skins;
+                Array.Resize(ref skinController.skins, skinController.skins.Length + 1);
+                skinController.skins[skinController.skins.Length - 1] = skin;
+                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = skinController.skins;
 
-                CommandoBodyElderLemGFLongLeotardSkinAdded(skin, gameObject);
+                CommandoBodyElderLemGFLongLeotardSkinAdded(skin, bodyPrefab);
             }
             catch (Exception ex)
             {
-                InstanceLogger.LogWarning("Failed to add \"" + text2 + "\" skin to \"" + text + "\"");
+                InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + bodyName + "\"");
                 InstanceLogger.LogWarning("Field causing issue: " + ex.Message);
                 InstanceLogger.LogError(ex.InnerException);
             }
@@ -1145,24 +1145,24 @@ namespace FemLemurianCommando
         /// </summary>
         private static void AddCommandoBodyLemaCroftSkin()
         {
-            string text = "CommandoBody";
-            string text2 = "Lema Croft";
+            string bodyName = "CommandoBody";
+            string skinName = "Lema Croft";
 
             try
             {
-                GameObject gameObject = BodyCatalog.FindBodyPrefab(text);
-                ModelLocator component = gameObject.GetComponent<ModelLocator>();
-                GameObject gameObject2 = component.modelTransform.gameObject;
-                ModelSkinController component2 = gameObject2.GetComponent<ModelSkinController>();
-                Renderer[] renderers = gameObject2.GetComponentsInChildren<Renderer>(true);
+                GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
+                ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
+                GameObject modelObject = modelLocator.modelTransform.gameObject;
+                ModelSkinController skinController = modelObject.GetComponent<ModelSkinController>();
+                Renderer[] renderers = modelObject.GetComponentsInChildren<Renderer>(true);
                 SkinDef skin = ScriptableObject.CreateInstance<SkinDef>(); // Main stuff for the new skin
                 TryCatchThrow("Icon", () =>
                 {
                     skin.icon = assetBundle.LoadAsset<Sprite>("Assets\\SkinMods\\FemLemurianCommando\\Icons\\Lema CroftIcon.png");
                 });
-                skin.name = text2;
+                skin.name = skinName;
                 skin.nameToken = "CYLALIN_SKIN_LEMA_CROFT_NAME";
-                skin.rootObject = gameObject2;
+                skin.rootObject = modelObject;
                 TryCatchThrow("Base Skins", () =>
                 {
                     skin.baseSkins = Array.Empty<SkinDef>();
@@ -1231,15 +1231,15 @@ namespace FemLemurianCommando
                 {
                     skin.projectileGhostReplacements = Array.Empty<SkinDef.ProjectileGhostReplacement>();
                 });
-                Array.Resize(ref component2.skins, component2.skins.Length + 1);
-                component2.skins[component2.skins.Length - 1] = skin;
-                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(gameObject)] = component2.skins;
+                Array.Resize(ref skinController.skins, skinController.skins.Length + 1);
+                skinController.skins[skinController.skins.Length - 1] = skin;
+                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = skinController.skins;
 
-                CommandoBodyLemaCroftSkinAdded(skin, gameObject);
+                CommandoBodyLemaCroftSkinAdded(skin, bodyPrefab);
             }
             catch (Exception ex)
             {
-                InstanceLogger.LogWarning("Failed to add \"" + text2 + "\" skin to \"" + text + "\"");
+                InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + bodyName + "\"");
                 InstanceLogger.LogWarning("Field causing issue: " + ex.Message);
                 InstanceLogger.LogError(ex.InnerException);
             }
