@@ -204,14 +204,14 @@ namespace FemLemurianCommando
             public float m_Radius;
             public float m_Height;
 
-            public DynamicBoneColliderData(string parent_name, DynamicBoneCollider.Direction direction, Vector3 Center, DynamicBoneCollider.Bound bound, float radius, float heaight)
+            public DynamicBoneColliderData(string parent_name, DynamicBoneCollider.Direction direction, Vector3 Center, DynamicBoneCollider.Bound bound, float radius, float height)
             {
                 m_parent_name = parent_name;
                 m_Direction = direction;
                 m_Center = Center;
                 m_Bound = bound;
                 m_Radius = radius;
-                m_Height = heaight;
+                m_Height = height;
             }
         }
         #endregion Misc
@@ -263,12 +263,12 @@ namespace FemLemurianCommando
             if (breasts)
             {
                 // Example at step 5: the root becomes 1 + 0.1 * 5 = 1.5 on every axis.
-                breasts.transform.localScale = Vector3.one + new Vector3(increaseIncrement * currentSizeModifier, increaseIncrement * currentSizeModifier, increaseIncrement * currentSizeModifier) * 1;
+                breasts.localScale = Vector3.one + new Vector3(increaseIncrement * currentSizeModifier, increaseIncrement * currentSizeModifier, increaseIncrement * currentSizeModifier);
                 // The children get a quarter of the growth on top of the parent scale they
                 // inherit. At step 5 that is 1 + 0.5 * 0.25 = 1.125, and at step 20 it is 1.5. The
                 // code expects at least two children under BreastRoot and throws otherwise.
-                breasts.GetChild(0).transform.localScale = Vector3.one + new Vector3(increaseIncrement * currentSizeModifier, increaseIncrement * currentSizeModifier, increaseIncrement * currentSizeModifier) * .25f;
-                breasts.GetChild(1).transform.localScale = Vector3.one + new Vector3(increaseIncrement * currentSizeModifier, increaseIncrement * currentSizeModifier, increaseIncrement * currentSizeModifier) * .25f;
+                breasts.GetChild(0).localScale = Vector3.one + new Vector3(increaseIncrement * currentSizeModifier, increaseIncrement * currentSizeModifier, increaseIncrement * currentSizeModifier) * .25f;
+                breasts.GetChild(1).localScale = Vector3.one + new Vector3(increaseIncrement * currentSizeModifier, increaseIncrement * currentSizeModifier, increaseIncrement * currentSizeModifier) * .25f;
             }
         }
         #endregion Replace Stuff
@@ -287,7 +287,7 @@ namespace FemLemurianCommando
                 new AcceptableValueList<int>(new int[] { 0, 1, 2 })
             );
 
-            SkinVersion = base.Config.Bind<int>("Config", "Skin Version", 2, Description);
+            SkinVersion = Config.Bind("Config", "Skin Version", 2, Description);
         }
         /// <summary>
         /// Order matters here. The SkinDef.Apply hook must be in place before any skin is applied,
@@ -306,7 +306,7 @@ namespace FemLemurianCommando
             }
             // Skins can only be added once bodies are registered, because BodyCatalogInit looks up
             // CommandoBody and writes into BodyCatalog.skins.
-            BodyCatalog.availability.CallWhenAvailable(new Action(BodyCatalogInit));
+            BodyCatalog.availability.CallWhenAvailable(BodyCatalogInit);
             // Registers the display names for the skin tokens each time the game loads its
             // strings.
             HookEndpointManager.Add(typeof(Language).GetMethod("LoadStrings"), (Action<Action<Language>, Language>)LanguageLoadStrings);
@@ -325,7 +325,6 @@ namespace FemLemurianCommando
             // Tail is attached under "pelvis". Its swing settings follow. The DynamicBone root is
             // "TailRoot", the prefab's own top object.
             TailModification = new Modification("TailRoot.prefab", "pelvis", "CommandoBody", true, assetBundle); // Just gonna hardcode the setup here for now
-            Modification tail = TailModification;
             string tail_m_Root = "TailRoot";
             float tail_m_Damping = 0.5f;
             // Curves are sampled along the bone chain from 0 at the root to 1 at the tip, and
@@ -335,13 +334,13 @@ namespace FemLemurianCommando
             float tail_m_Elasticity = 0.1f;
             float tail_m_Stiffness = 1f;
             // Stiffness fades from full at the base to none at the tip, so the tip swings most.
-            AnimationCurve trail_m_StiffnessDistrib = new AnimationCurve(new Keyframe(0, 1), new Keyframe(1, 0)) { postWrapMode = WrapMode.ClampForever, preWrapMode = WrapMode.ClampForever };
+            AnimationCurve tail_m_StiffnessDistrib = new AnimationCurve(new Keyframe(0, 1), new Keyframe(1, 0)) { postWrapMode = WrapMode.ClampForever, preWrapMode = WrapMode.ClampForever };
             float tail_m_Inert = 0.5f;
             AnimationCurve tail_m_InertDistrib = new AnimationCurve(new Keyframe(0, 1), new Keyframe(1, 0.5f)) { postWrapMode = WrapMode.ClampForever, preWrapMode = WrapMode.ClampForever };
             float tail_m_Radius = 0.1f;
             // Collision radius shrinks from 0.1 * 1 = 0.1 at the base to 0.1 * 0.3 = 0.03 at the
             // tip.
-            AnimationCurve tail_m_RaidusDistrib = new AnimationCurve(new Keyframe(0, 1), new Keyframe(1, 0.3f)) { postWrapMode = WrapMode.ClampForever, preWrapMode = WrapMode.ClampForever };
+            AnimationCurve tail_m_RadiusDistrib = new AnimationCurve(new Keyframe(0, 1), new Keyframe(1, 0.3f)) { postWrapMode = WrapMode.ClampForever, preWrapMode = WrapMode.ClampForever };
             float tail_m_EndLength = 0;
             Vector3 tail_m_EndOffset = new Vector3(0, 0, 0);
             Vector3 tail_m_Gravity = new Vector3(0, 0, 0);
@@ -355,18 +354,18 @@ namespace FemLemurianCommando
             };
             List<string> tail_m_Exclusions = new List<string>();
             DynamicBone.FreezeAxis tail_m_FreezeAxis = DynamicBone.FreezeAxis.None;
-            tail.dynamicBoneData = new DynamicBoneData(
+            TailModification.dynamicBoneData = new DynamicBoneData(
                 tail_m_Root,
                 tail_m_Damping,
                 tail_m_DampingDistrib,
                 tail_m_Elasticity,
                 null,
                 tail_m_Stiffness,
-                trail_m_StiffnessDistrib,
+                tail_m_StiffnessDistrib,
                 tail_m_Inert,
                 tail_m_InertDistrib,
                 tail_m_Radius,
-                tail_m_RaidusDistrib,
+                tail_m_RadiusDistrib,
                 tail_m_EndLength,
                 tail_m_EndOffset,
                 tail_m_Gravity,
@@ -389,7 +388,7 @@ namespace FemLemurianCommando
                 0.2f, // stiffness
                 new AnimationCurve(new Keyframe(0, 1)) { postWrapMode = WrapMode.ClampForever, preWrapMode = WrapMode.ClampForever },
                 0.7f, // inert
-                null, // innert distrib
+                null, // inert distrib
                 0, // radius
                 new AnimationCurve(new Keyframe(1, 1)) { postWrapMode = WrapMode.ClampForever, preWrapMode = WrapMode.ClampForever },
                 0, // end length
@@ -439,7 +438,7 @@ namespace FemLemurianCommando
         /// </summary>
         private static void LanguageLoadStrings(Action<Language> orig, Language self)
         {
-            orig.Invoke(self);
+            orig(self);
             self.SetStringByToken("CYLALIN_SKIN_LEM_GF_(NO_LEOTARD)_NAME", "Lemurian GF");
             self.SetStringByToken("CYLALIN_SKIN_LEM_GF_(SHORT_LEOTARD)_NAME", "Lemurian GF");
             self.SetStringByToken("CYLALIN_SKIN_LEM_GF_(LONG_LEOTARD)_NAME", "Lemurian GF");
@@ -462,8 +461,8 @@ namespace FemLemurianCommando
         /// </summary>
         private static void BodyCatalogInit()
         {
-            MethodInfo distrib_curves_start_method = typeof(SkinDef).GetMethod("Awake", BindingFlags.Instance | BindingFlags.NonPublic);
-            HookEndpointManager.Add(distrib_curves_start_method, (Action<Action<SkinDef>, SkinDef>)Nothing);
+            MethodInfo skinDefAwakeMethod = typeof(SkinDef).GetMethod("Awake", BindingFlags.Instance | BindingFlags.NonPublic);
+            HookEndpointManager.Add(skinDefAwakeMethod, (Action<Action<SkinDef>, SkinDef>)Nothing);
 
             // Only one regular and one elder variant are registered, so SkinDef_normal and
             // SkinDef_elder each end up naming that one skin. Lema Croft is always added.
@@ -484,7 +483,7 @@ namespace FemLemurianCommando
                     break;
             }
             AddCommandoBodyLemaCroftSkin();
-            HookEndpointManager.Remove(distrib_curves_start_method, (Action<Action<SkinDef>, SkinDef>)Nothing);
+            HookEndpointManager.Remove(skinDefAwakeMethod, (Action<Action<SkinDef>, SkinDef>)Nothing);
         }
 
         private static void CommandoBodyLemGFNoLeotardSkinAdded(SkinDef skinDef, GameObject bodyPrefab)
@@ -1253,7 +1252,7 @@ namespace FemLemurianCommando
         /// </summary>
         private static void SkinDefApply(Action<SkinDef, GameObject> orig, SkinDef self, GameObject modelObject)
         {
-            orig.Invoke(self, modelObject);
+            orig(self, modelObject);
             // Prunes entries whose model object has been destroyed, so a stale key cannot stop
             // decoration of a new object.
             RemoveInvalidModelObjects(); // There is probably a better way of doing this
@@ -1291,7 +1290,7 @@ namespace FemLemurianCommando
         {
             // Destroyed Unity objects convert to false. ToList takes a snapshot first, because
             // removing from a dictionary while enumerating its keys throws.
-            foreach (GameObject gameObject in ModifiedObjects.Keys.Where(el => !(bool)el).ToList<GameObject>())
+            foreach (GameObject gameObject in ModifiedObjects.Keys.Where(el => !el).ToList())
             {
                 ModifiedObjects.Remove(gameObject);
             }
@@ -1349,7 +1348,7 @@ namespace FemLemurianCommando
                 modification.instance = instance;
                 modification.inst_armature = instance; // Since the armature for the tail is the gameobject itself, we are just gonna go ahead and set it to that
                 SkinnedMeshRenderer[] baseMeshRenderers = GetBaseSkinRenderers(modelObject);
-                List<Transform> bonelist = baseMeshRenderers[0].bones.ToList<Transform>();
+                List<Transform> bonelist = baseMeshRenderers[0].bones.ToList();
                 // The new bones are inserted just after the parent bone's subtree in the list, at
                 // the first later bone outside that subtree, which is where the armature's
                 // depth-first order puts the instance as the parent's last child. The slot is
@@ -1379,7 +1378,7 @@ namespace FemLemurianCommando
                 instance.name = BriteFenMods.Utils.RemoveCloneNaming(instance.name);
                 modification.instance = instance;
                 Transform armature = GetArmature(instance);
-                armature.transform.SetParent(ParentBone, false);
+                armature.SetParent(ParentBone, false);
                 modification.inst_armature = armature.gameObject;
             }
             modification.instance = instance;
@@ -1437,24 +1436,24 @@ namespace FemLemurianCommando
 
 
             // Add renderers to the body so they render Im not sure why they dont automatically
-            SkinnedMeshRenderer[] component4 = instance.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+            SkinnedMeshRenderer[] renderers = instance.GetComponentsInChildren<SkinnedMeshRenderer>(true);
             // The array is grown first, and then the last N slots are filled in child order. With
             // 3 existing infos and 2 new renderers, the length becomes 5 and slots 3 and 4 are
             // written. Without an entry here, CharacterModel does not manage these renderers.
-            Array.Resize<CharacterModel.RendererInfo>(ref characterModel.baseRendererInfos, characterModel.baseRendererInfos.Length + component4.Length);
-            if (component4.Length != 0)
+            Array.Resize(ref characterModel.baseRendererInfos, characterModel.baseRendererInfos.Length + renderers.Length);
+            if (renderers.Length != 0)
             {
-                int num = component4.Length;
-                foreach (SkinnedMeshRenderer skinnedMeshRenderer in component4)
+                int remaining = renderers.Length;
+                foreach (SkinnedMeshRenderer skinnedMeshRenderer in renderers)
                 {
-                    characterModel.baseRendererInfos[characterModel.baseRendererInfos.Length - num] = new CharacterModel.RendererInfo
+                    characterModel.baseRendererInfos[characterModel.baseRendererInfos.Length - remaining] = new CharacterModel.RendererInfo
                     {
-                        renderer = component4[component4.Length - num],
+                        renderer = renderers[renderers.Length - remaining],
                         ignoreOverlays = false,
                         defaultShadowCastingMode = ShadowCastingMode.On,
                         defaultMaterial = skinnedMeshRenderer.sharedMaterial
                     };
-                    num--;
+                    remaining--;
                 }
             }
             modifications.OtherModifications.Add(modification);
@@ -1467,7 +1466,6 @@ namespace FemLemurianCommando
         /// </summary>
         private static void clearModification(Modification modification, GameObject modelObject, AppliedModifications modifications)
         {
-            bool Not_Removed = false;
             // Remove DynamicBone Colliders
             foreach ( DynamicBoneCollider dbc in modification.inst_DB_colliders)
             {
@@ -1476,7 +1474,7 @@ namespace FemLemurianCommando
             if(modification.affectsbasemodel)
             {
                 SkinnedMeshRenderer[] baseMeshRenderers = GetBaseSkinRenderers(modelObject);
-                List<Transform> bonelist = baseMeshRenderers[0].bones.ToList<Transform>();
+                List<Transform> bonelist = baseMeshRenderers[0].bones.ToList();
                 // Relies on boneIndex and boneCount describing the range currently in the list,
                 // which the stack order in ClearSkinModifications preserves.
                 bonelist.RemoveRange(modification.boneIndex, modification.boneCount);
@@ -1489,8 +1487,8 @@ namespace FemLemurianCommando
             UnityEngine.Object.Destroy(modification.inst_armature);
             UnityEngine.Object.Destroy(modification.instance);
 
-            Not_Removed = modifications.OtherModifications.Remove(modification);
-            if (!Not_Removed)
+            bool removed = modifications.OtherModifications.Remove(modification);
+            if (!removed)
                 InstanceLogger.LogError("Skin Modification was not removed");
         }
         private static int FindBoneIndex(Transform targetBone, List<Transform> BoneList)
@@ -1547,15 +1545,14 @@ namespace FemLemurianCommando
                 {
                     target = i;
                 }
-                Transform parent = cur.transform.parent;
+                Transform parent = cur.parent;
                 if (parent == targetBone) // Is the current bone the target's child?
                 {
                     dict.Add(cur, true);
                     continue;
                 }
 
-                bool result = dict.ContainsKey(parent);
-                if (result) // Is this bone's parent in the need to move list?
+                if (dict.ContainsKey(parent)) // Is this bone's parent in the need to move list?
                 {
                     if(dict[parent]) // if the parent is in the need to move list, then we know that this bone is a child of the target
                     {
@@ -1573,8 +1570,7 @@ namespace FemLemurianCommando
                 }
                 
             }
-            int last_result = BoneList.Count;
-            return last_result;
+            return BoneList.Count;
         }
 
         /// <summary>
@@ -1652,8 +1648,7 @@ namespace FemLemurianCommando
         {
             try
             {
-                if (action == null) { }
-                else action();
+                action?.Invoke();
             }
             catch (Exception innerException)
             {
